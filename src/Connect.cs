@@ -75,7 +75,7 @@ namespace WebReports8
         public Connect()
         {
             rootPath=Assembly.GetExecutingAssembly().Location;
-            rootPath = rootPath.Substring(0, rootPath.LastIndexOf('\\'));
+            rootPath = rootPath.Substring(0, rootPath.LastIndexOf(Path.DirectorySeparatorChar));
 
             hOpened = null;
             hQueryCloseSolution = null;
@@ -391,7 +391,7 @@ namespace WebReports8
                                                             {
                                                                 Project Proj = applicationObject.SelectedItems.Item(1).Project;
                                                                 folderName = Proj.FullName;
-                                                                folderName = folderName.Substring(0, folderName.LastIndexOf('\\'));
+                                                                folderName = folderName.Substring(0, folderName.LastIndexOf(Path.DirectorySeparatorChar));
 
                                                             }
 

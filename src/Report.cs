@@ -72,7 +72,7 @@ public abstract class Report {
 
 			folder=folder.ToLower();
 
-			if (!folder.EndsWith(@"\")) folder+='\\';
+			if (!folder.EndsWith(Path.DirectorySeparatorChar.ToString())) folder+=Path.DirectorySeparatorChar;
 		}
 		return folder;
 	}
@@ -94,7 +94,7 @@ public class BackupFile:Report {
 	/// typ becomes the cell's CSS class. A non-negative nr1 shows as nr1+1; otherwise nr2+1 shows
 	/// in parentheses.
 	/// </summary>
-	private static void WriteDiffLine(StringWriter output,int nr1,int nr2,string typ,string aText) {
+	internal static void WriteDiffLine(StringWriter output,int nr1,int nr2,string typ,string aText) {
 		string td;
 		if (typ == null) td="<td>"; else td="<td class='"+typ+"'>";
 
@@ -128,13 +128,13 @@ public class BackupFile:Report {
 			fbd.Description="Select a folder to store the backup files..";
 			fbd.SelectedPath=MyPreferredRoot;
 			if (fbd.ShowDialog() == System.Windows.Forms.DialogResult.OK) backupRoot=fbd.SelectedPath;
-			else new ArgumentException("No Backup folder was selected.");
+			else throw new ArgumentException("No Backup folder was selected.");
 		}
 
 		if (backupRoot == null) throw new ArgumentException("A backup root folder is required.","Backup Root Folder");
 		// Target paths below are built by plain concatenation, so the root must end in a
-		// backslash.
-		if (!backupRoot.EndsWith(@"\")) backupRoot+=@"\";
+		// folder separator.
+		if (!backupRoot.EndsWith(Path.DirectorySeparatorChar.ToString())) backupRoot+=Path.DirectorySeparatorChar;
 
 		// Store backupRoot in persistent options
 		Options.DefineTextOption("BackupFolder",backupRoot);
@@ -179,7 +179,7 @@ public class BackupFile:Report {
 
 }
 
-public class ReportOldest:Report {
+public class ReportOldest:Report,System.Collections.IComparer {
 
 	private string[] fNames;
 	private DateTime[] fDates;
@@ -197,7 +197,15 @@ public class ReportOldest:Report {
 	private int topParam=50;
 	private DateTime since=DateTime.MinValue;
 	private int found=0;
+	// The kept date that is dropped first: the newest one here, the oldest one in ReportNewest.
 	private DateTime newest=DateTime.MaxValue;
+
+	/// <summary>
+	/// Orders the kept dates so that the date to drop first sorts last.
+	/// </summary>
+	public virtual int Compare(object x,object y) {
+		return ((DateTime)x).CompareTo(y);
+	}
 
 	public override int Arguments {
 		get { return 1; }
@@ -220,7 +228,7 @@ public class ReportOldest:Report {
 		// below walks backwards, so the newest file is listed first.
 		Array.Sort(fDates,fNames,0,found);
 
-		string html=ExtractHtmlResource("WebReports.ReportOldest.htm");
+		string html=ExtractHtmlResource("WebReports."+GetType().Name+".htm");
 
 		output.Write(html.Substring(0,html.IndexOf("[RESULT]")));
 
@@ -233,11 +241,11 @@ public class ReportOldest:Report {
 		output.Write(html.Substring(html.IndexOf("[RESULT]")+8));
 	}
 
-	private void Walk(string aFolder) {
+	protected void Walk(string aFolder) {
 		string[] dirs=Directory.GetDirectories(aFolder);
 		for (int i=0; i < dirs.Length; i++) {
 			string aFile=dirs[i];
-			int pos=aFile.LastIndexOf('\\');
+			int pos=aFile.LastIndexOf(Path.DirectorySeparatorChar);
 
 			// Folders whose name starts with '_' are not descended into.
 			if (pos+1 < aFile.Length && aFile[pos+1] != '_') Walk(aFile);
@@ -246,31 +254,42 @@ public class ReportOldest:Report {
 		string[] fs=Directory.GetFiles(aFolder);
 
 		for (int i=0; i < fs.Length; i++) {
-			string aFile=fs[i];
-
-			DateTime aDate=File.GetLastWriteTime(aFile);
-
-			// since is DateTime.MinValue here, so no file is skipped.
-			if (aDate < since) {
-			} else if (found == 0) {
-				newest=aDate;
-				fNames[found]=aFile;
-				fDates[found]=aDate;
-				found++;
-			} else if (found < topParam) {
-				if (aDate > newest) newest=aDate;
-				fNames[found]=aFile;
-				fDates[found]=aDate;
-				found++;
-			} else if (aDate > newest) {
-				Array.Sort(fDates,fNames,0,found);
-				fDates[topParam-1]=aDate;
-				fNames[topParam-1]=aFile;
-				newest=aDate;
-				if (fDates[topParam-2] < newest) newest=fDates[topParam-2];
-			}
+			Found(fs[i]);
 		}
 
+	}
+
+	protected virtual void Found(string aFile) {
+		DateTime aDate=File.GetLastWriteTime(aFile);
+
+		// since is DateTime.MinValue here, so no file is skipped.
+		if (aDate < since) {
+		} else if (found == 0) {
+			newest=aDate;
+			fNames[found]=aFile;
+			fDates[found]=aDate;
+			found++;
+		} else if (found < topParam) {
+			if (Compare(aDate,newest) > 0) newest=aDate;
+			fNames[found]=aFile;
+			fDates[found]=aDate;
+			found++;
+		} else if (Compare(aDate,newest) < 0) {
+			Array.Sort(fDates,fNames,0,found,this);
+			fDates[topParam-1]=aDate;
+			fNames[topParam-1]=aFile;
+			newest=aDate;
+			if (Compare(fDates[topParam-2],newest) > 0) newest=fDates[topParam-2];
+		}
+	}
+}
+
+/// <summary>
+/// Keeps the most recently written files: the oldest kept date is dropped first.
+/// </summary>
+public class ReportNewest:ReportOldest {
+	public override int Compare(object x,object y) {
+		return ((DateTime)y).CompareTo(x);
 	}
 }
 
