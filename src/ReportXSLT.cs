@@ -30,6 +30,8 @@ public class ReportXSLT:Report {
 		XslCompiledTransform transform=new XslCompiledTransform();
 		StringWriter result=new StringWriter();
 		try {
+			// Mono loses the place of an XSLT that is not well-formed, so it is read as XML first.
+			using (XmlReader reader=XmlReader.Create(xslt)) while (reader.Read()) { }
 			transform.Load(xslt);
 		} catch (XsltException ex) {
 			Locate(ex,xslt,ex.LineNumber,ex.LinePosition);
