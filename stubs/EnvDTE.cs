@@ -221,7 +221,6 @@ namespace EnvDTE
 
     public class Window
     {
-        public string Caption { get; set; }
         public bool Visible { get; set; }
         public object Object { get; internal set; }
         public Document Document { get; internal set; }
@@ -238,7 +237,7 @@ namespace EnvDTE
 
         internal Windows(_DTE dte)
         {
-            windows[Constants.vsWindowKindCommandWindow] = new Window { Caption = "Command Window", Object = new CommandWindow(dte) };
+            windows[Constants.vsWindowKindCommandWindow] = new Window { Object = new CommandWindow(dte) };
         }
 
         public Window Item(object index) { return windows[(string)index]; }
@@ -247,7 +246,7 @@ namespace EnvDTE
         public Window CreateToolWindow(AddIn AddInInst, string ProgID, string Caption, string GuidPosition, ref object DocObj)
         {
             DocObj = Browser = new SHDocVw.WebBrowser();
-            return windows[GuidPosition] = new Window { Caption = Caption, Object = DocObj };
+            return windows[GuidPosition] = new Window { Object = DocObj };
         }
     }
 
