@@ -182,7 +182,7 @@ namespace WebReports8
         {
             Debug.Write(disconnectMode.ToString() + "\n","OnDisconnection");
 
-            if( isConnected && disconnectMode==ext_DisconnectMode.ext_dm_UserClosed)
+            if( isConnected && (disconnectMode==ext_DisconnectMode.ext_dm_UserClosed || disconnectMode==ext_DisconnectMode.ext_dm_HostShutdown))
             {
                 try
                 {
@@ -443,15 +443,17 @@ namespace WebReports8
                                 if (list.Count < argCount && applicationObject.SelectedItems.Count > 0)
                                 {
                                     SelectedItem i = applicationObject.SelectedItems.Item(1);
+                                    String tmp = GetSelFileName(i);
 
-                                    list.Add(GetSelFileName(i));
+                                    if (tmp != null) list.Add(tmp);
                                 }
 
                                 if (list.Count < argCount && applicationObject.SelectedItems.Count > 1)
                                 {
                                     SelectedItem i = applicationObject.SelectedItems.Item(2);
+                                    String tmp = GetSelFileName(i);
 
-                                    list.Add(GetSelFileName(i));
+                                    if (tmp != null) list.Add(tmp);
                                 }
 
                                 if (list.Count < argCount)
@@ -524,9 +526,9 @@ namespace WebReports8
                                 // take the last command line shown in the command window:
                                 string[] lines = details.Split('\n');
                                 if (lines.Length > 1 && lines[lines.Length - 1] == ">")
-                                    details = lines[lines.Length - 2].Substring(1);
+                                    details = lines[lines.Length - 2].TrimStart('>');
                                 else if (lines.Length > 0)
-                                    details = lines[lines.Length - 1].Substring(1);
+                                    details = lines[lines.Length - 1].TrimStart('>');
                                 else
                                     details = String.Empty;
 
@@ -592,8 +594,9 @@ namespace WebReports8
                         {
                             System.Windows.Forms.MessageBox.Show(AEx.Message, COMMANDBARNAME);
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            System.Windows.Forms.MessageBox.Show(ex.Message, COMMANDBARNAME);
                         }
 
                         // close stream wrapper, so we can use the buffer now:
@@ -632,7 +635,7 @@ namespace WebReports8
             {
                 string res=null;
 
-                if (sel != null)
+                if (sel != null && sel.ProjectItem != null)
                 {
                     if (sel.ProjectItem.ContainingProject.Kind == "{66A2671D-8FB5-11D2-AA7E-00C04F688DDE}")
                         res = sel.ProjectItem.get_FileNames(1);
@@ -659,7 +662,6 @@ namespace WebReports8
             if (URL != null)
             {
                 String s = URL.ToString().ToLower();
-                s = HttpUtility.UrlDecode(s);
 
                 Debug.Write(s + "\n", "OnBeforeNav");
 
@@ -668,7 +670,8 @@ namespace WebReports8
                     Debug.Write("OUPS!!!!\n", "OnBeforeNav"); // generell error message 
                     s = "dte:reload"; Cancel = true;
                 }
-                else
+
+                // the error page reloads the current command, as about:blank does
                 {
 
                     if (s.ToLower() == "about:blank") s = "dte:reload";
@@ -701,7 +704,7 @@ namespace WebReports8
                             foreach (string ss in s.Substring(ix + 1).Split('&'))
                             {
                                 string[] kv = ss.Split('=');
-                                arlist.Add(kv[0].ToLower(), HttpUtility.UrlDecode(kv[1]));
+                                arlist.Add(kv[0].ToLower(), kv.Length > 1 ? HttpUtility.UrlDecode(kv[1]) : null);
                             }
                         }
 

@@ -17,6 +17,13 @@ namespace WebReports8.Tests
                 Assert.Equal("File Differences\nMake Patch\nXslt Transformation\nBackup\n", s.Run("menu Item").Replace("\r", ""));
                 Assert.Contains("Open Folder", s.Run("menu Web Folder"));
 
+                // Visual Studio keeps what an add-in leaves on its menus when it shuts down.
+                Microsoft.VisualStudio.CommandBars.CommandBars closed = (Microsoft.VisualStudio.CommandBars.CommandBars)s.Host.DTE.CommandBars;
+                s.Restart();
+                Assert.Empty(closed["Tools"].Controls);
+                Assert.Empty(closed["Item"].Controls);
+                Assert.Contains("Oldest files", s.Run("menu Tools"));
+
                 s.Run("unload");
                 Assert.Equal("", s.Run("menu Tools") + s.Run("menu Web Item") + s.Run("menu Folder"));
                 Assert.StartsWith("error:", s.Run(CMD + "Oldest"));

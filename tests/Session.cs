@@ -15,6 +15,9 @@ namespace WebReports8.Tests
         private readonly StringWriter output = new StringWriter();
         private Host host;
 
+        /// <summary>The host that runs now.</summary>
+        public Host Host { get { return host; } }
+
         public Session()
         {
             Directory.CreateDirectory(Folder);
