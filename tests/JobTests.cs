@@ -1,4 +1,5 @@
 using System.IO;
+using Microsoft.VisualStudio.CommandBars;
 using Xunit;
 
 namespace WebReports8.Tests
@@ -18,7 +19,7 @@ namespace WebReports8.Tests
                 Assert.Contains("Open Folder", s.Run("menu Web Folder"));
 
                 // Visual Studio keeps what an add-in leaves on its menus when it shuts down.
-                Microsoft.VisualStudio.CommandBars.CommandBars closed = (Microsoft.VisualStudio.CommandBars.CommandBars)s.Host.DTE.CommandBars;
+                CommandBars closed = (CommandBars)s.Host.DTE.CommandBars;
                 s.Restart();
                 Assert.Empty(closed["Tools"].Controls);
                 Assert.Empty(closed["Item"].Controls);
