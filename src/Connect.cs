@@ -51,7 +51,7 @@ namespace WebReports8
         private const string FILEBYTYPE_CAPTION = "File Types";
         #endregion
 
-        #region  	 CommanCoreMembersd
+        #region CommandCoreMembers
 
         public static DTE2 applicationObject;
 
@@ -86,7 +86,6 @@ namespace WebReports8
         {
             applicationObject = (DTE2)application;
             addInInstance = (AddIn)addInInst;
-            object _missing = Missing.Value;
             Debug.Write(connectMode.ToString() + "\n","OnConnection");
 
             if (connectMode==ext_ConnectMode.ext_cm_UISetup) return;
@@ -95,7 +94,7 @@ namespace WebReports8
             {
                 try 
                 {
-                    CommandBar ToolsCommandBar = (CommandBar)((CommandBars)applicationObject.CommandBars)["Tools"];
+                    CommandBar ToolsCommandBar = ((CommandBars)applicationObject.CommandBars)["Tools"];
                     CommandBar diffBar=null;
                     CommandBar webBar=null;
                     CommandBar itemBar=null;
@@ -104,11 +103,11 @@ namespace WebReports8
                         diffBar = CommandHelper.AddCommandBar(applicationObject, COMMANDBARNAME);
 
                     // Place the command on the tools menu.
-                    CommandBarPopup dpop=(CommandBarPopup)ToolsCommandBar.Controls.Add(  MsoControlType.msoControlPopup, _missing, _missing, 1,_missing);
+                    CommandBarPopup dpop=(CommandBarPopup)ToolsCommandBar.Controls.Add(  MsoControlType.msoControlPopup, oMissing, oMissing, 1,oMissing);
                     dpop.Caption = DIFFMENU;
                     webBar = dpop.CommandBar;
 
-                     dpop = (CommandBarPopup)ToolsCommandBar.Controls.Add(  MsoControlType.msoControlPopup, _missing, _missing, 2,_missing);
+                     dpop = (CommandBarPopup)ToolsCommandBar.Controls.Add(  MsoControlType.msoControlPopup, oMissing, oMissing, 2,oMissing);
                     dpop.Caption=WEBTOOLSMENU;
                     itemBar = dpop.CommandBar;
 
@@ -206,7 +205,7 @@ namespace WebReports8
                     CommandHelper.RemoveCommandControl(applicationObject, "Project", EXPLORE_CAPTION);
                     CommandHelper.RemoveCommandControl(applicationObject, "Project Node", EXPLORE_CAPTION);
 
-                    CommandBar ToolsCommandBar = (CommandBar)((CommandBars)applicationObject.CommandBars)["Tools"];
+                    CommandBar ToolsCommandBar = ((CommandBars)applicationObject.CommandBars)["Tools"];
                     ToolsCommandBar.Controls[DIFFMENU].Delete(oMissing);
                     ToolsCommandBar.Controls[WEBTOOLSMENU].Delete(oMissing);
                     if (registerCommandBar) 
