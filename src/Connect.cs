@@ -648,12 +648,12 @@ namespace WebReports8
 
         // receave requests from javascript buttons
 
-        private void BrowserBeforeNavigate2(object ob1,          // IDispatch 
+        private void BrowserBeforeNavigate2(object pDisp,        // IDispatch 
                                             ref object URL,      // data obj
                                             ref object Flags,    // flags
                                             ref object Name,     // empty
-                                            ref object da,       // postdata (string)
-                                            ref object Head,     // headers  (string)
+                                            ref object PostData, // postdata (string)
+                                            ref object Headers,  // headers  (string)
                                             ref bool Cancel)     // cancel navigation
         {
             // the posible headers that could be passed can be found at MSDN
@@ -687,7 +687,7 @@ namespace WebReports8
 
                         // scan for commands:
 
-                        StringDictionary arlist = new StringDictionary();
+                        StringDictionary linkArgs = new StringDictionary();
                         string strCmd;
 
                         int ix = s.IndexOf('?');
@@ -703,31 +703,29 @@ namespace WebReports8
                             foreach (string ss in s.Substring(ix + 1).Split('&'))
                             {
                                 string[] kv = ss.Split('=');
-                                arlist.Add(kv[0].ToLower(), kv.Length > 1 ? HttpUtility.UrlDecode(kv[1]) : null);
+                                linkArgs.Add(kv[0].ToLower(), kv.Length > 1 ? HttpUtility.UrlDecode(kv[1]) : null);
                             }
                         }
 
                         if (strCmd == "dte:file") // open file
                         {
-                            String tmp = arlist["file"];
+                            Window wd = applicationObject.ItemOperations.OpenFile(linkArgs["file"], null);
 
-                            Window wd = applicationObject.ItemOperations.OpenFile(tmp, null);
-
-                            if (arlist["line"] != null)
+                            if (linkArgs["line"] != null)
                             {
                                 TextSelection sel = (TextSelection)wd.Document.Selection;
 
-                                Int32 linepos = Int32.Parse(arlist["line"]);
+                                Int32 linepos = Int32.Parse(linkArgs["line"]);
 
-                                if (arlist["pos"] == null)
+                                if (linkArgs["pos"] == null)
                                 {
                                     sel.GotoLine(linepos, false);
                                 }
                                 else
                                 {
-                                    Int32 otherpos = Int32.Parse(arlist["pos"]);
+                                    Int32 offset = Int32.Parse(linkArgs["pos"]);
 
-                                    sel.MoveToLineAndOffset(linepos, otherpos, false);
+                                    sel.MoveToLineAndOffset(linepos, offset, false);
                                 }
                             }
                             return;
@@ -735,7 +733,7 @@ namespace WebReports8
 
                         if (strCmd == "dte:folder") // open folder
                         {
-                            this.openExplorer(arlist["folder"]);
+                            this.openExplorer(linkArgs["folder"]);
                             return;
                         }
 
@@ -798,8 +796,8 @@ namespace WebReports8
 
                         if (strCmd == "dte:diff") // call session FileDiffs
                         {
-                            string oldfile = arlist["old"];
-                            string newfile = arlist["new"];
+                            string oldfile = linkArgs["old"];
+                            string newfile = linkArgs["new"];
 
                             object Vars = "'" + newfile + "' '" + oldfile + "'";
                             bool Handled = false;
@@ -810,8 +808,8 @@ namespace WebReports8
 
                         if (strCmd == "dte:difffolder") // call session FolderDiffs
                         {
-                            string oldfile = arlist["old"];
-                            string newfile = arlist["new"];
+                            string oldfile = linkArgs["old"];
+                            string newfile = linkArgs["new"];
 
                             object Vars = "'" + newfile + "' '" + oldfile + "'";
                             bool Handled = false;
@@ -822,9 +820,9 @@ namespace WebReports8
 
                         if (strCmd == "dte:transform") // call xslt transformation
                         {
-                            string xml = arlist["xml"];
-                            string xslt = arlist["xslt"];
-                            string html = arlist["html"];
+                            string xml = linkArgs["xml"];
+                            string xslt = linkArgs["xslt"];
+                            string html = linkArgs["html"];
 
                             string URI = string.Format("'{0}' '{1}' {2}", xslt, xml, html != null && html.ToLower() != "true" ? string.Empty : "html");
 
@@ -839,8 +837,8 @@ namespace WebReports8
                             IHTMLElement2 body = (IHTMLElement2)((IHTMLDocument3)Browser.Document).documentElement;
                             BrowserScrollTop = body.scrollTop;
 
-                            string source = arlist["src"];
-                            string dest = arlist["dest"];
+                            string source = linkArgs["src"];
+                            string dest = linkArgs["dest"];
 
                             // delete recent file, respect windows shell's recycle bin behaviour:
                             ShellLib.ShellFileOperation.DeleteFile(dest);
@@ -871,7 +869,7 @@ namespace WebReports8
                         {
                             // run backup command as macro: different project context versions must
                             // be considered: project folder or ordinary folder / website path
-                            applicationObject.ExecuteCommand("WebReports8.Connect.Backup", "'" + arlist["file"] + "'");
+                            applicationObject.ExecuteCommand("WebReports8.Connect.Backup", "'" + linkArgs["file"] + "'");
                             return;
                         }
 
