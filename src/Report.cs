@@ -186,7 +186,7 @@ public class ReportOldest:Report,System.Collections.IComparer {
 
 	public ReportOldest() {
 		found=0;
-		newest=DateTime.MaxValue;
+		firstToDrop=DateTime.MaxValue;
 		fNames=new string[topParam];
 		fDates=new DateTime[topParam];
 	}
@@ -198,7 +198,7 @@ public class ReportOldest:Report,System.Collections.IComparer {
 	private DateTime since=DateTime.MinValue;
 	private int found=0;
 	// The kept date that is dropped first: the newest one here, the oldest one in ReportNewest.
-	private DateTime newest=DateTime.MaxValue;
+	private DateTime firstToDrop=DateTime.MaxValue;
 
 	/// <summary>
 	/// Orders the kept dates so that the date to drop first sorts last.
@@ -244,11 +244,11 @@ public class ReportOldest:Report,System.Collections.IComparer {
 	protected void Walk(string aFolder) {
 		string[] dirs=Directory.GetDirectories(aFolder);
 		for (int i=0; i < dirs.Length; i++) {
-			string aFile=dirs[i];
-			int pos=aFile.LastIndexOf(Path.DirectorySeparatorChar);
+			string aDir=dirs[i];
+			int pos=aDir.LastIndexOf(Path.DirectorySeparatorChar);
 
 			// Folders whose name starts with '_' are not descended into.
-			if (pos+1 < aFile.Length && aFile[pos+1] != '_') Walk(aFile);
+			if (pos+1 < aDir.Length && aDir[pos+1] != '_') Walk(aDir);
 		}
 
 		string[] fs=Directory.GetFiles(aFolder);
@@ -265,21 +265,21 @@ public class ReportOldest:Report,System.Collections.IComparer {
 		// since is DateTime.MinValue here, so no file is skipped.
 		if (aDate < since) {
 		} else if (found == 0) {
-			newest=aDate;
+			firstToDrop=aDate;
 			fNames[found]=aFile;
 			fDates[found]=aDate;
 			found++;
 		} else if (found < topParam) {
-			if (Compare(aDate,newest) > 0) newest=aDate;
+			if (Compare(aDate,firstToDrop) > 0) firstToDrop=aDate;
 			fNames[found]=aFile;
 			fDates[found]=aDate;
 			found++;
-		} else if (Compare(aDate,newest) < 0) {
+		} else if (Compare(aDate,firstToDrop) < 0) {
 			Array.Sort(fDates,fNames,0,found,this);
 			fDates[topParam-1]=aDate;
 			fNames[topParam-1]=aFile;
-			newest=aDate;
-			if (Compare(fDates[topParam-2],newest) > 0) newest=fDates[topParam-2];
+			firstToDrop=aDate;
+			if (Compare(fDates[topParam-2],firstToDrop) > 0) firstToDrop=fDates[topParam-2];
 		}
 	}
 }
